@@ -12,11 +12,10 @@ namespace FloofEngineer.Example
 {
     public static class Host
     {
-        public static FloofEngineerPlugin StartPlugin()
+        public static void StartPlugin()
         {
             var plugin = new GameObject("BepInEx_Manager").AddComponent<FloofEngineerPlugin>();
             typeof(FloofEngineerPlugin).GetMethod("Start", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(plugin, null);
-            return plugin;
         }
 
         // A body whose model, a child, has a skin controller with one default skin, and the given renderers.

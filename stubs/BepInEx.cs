@@ -28,15 +28,15 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        public ManualLogSource(string sourceName) => SourceName = sourceName;
+        private readonly string sourceName;
 
-        public string SourceName { get; }
+        public ManualLogSource(string sourceName) => this.sourceName = sourceName;
 
         public void LogWarning(object data) => Log("Warning", data);
 
         public void LogError(object data) => Log("Error", data);
 
         // One line an entry, as BepInEx's console shows it.
-        private void Log(string level, object data) => Console.WriteLine($"[{level}:{SourceName}] {data}");
+        private void Log(string level, object data) => Console.WriteLine($"[{level}:{sourceName}] {data}");
     }
 }

@@ -13,8 +13,7 @@ namespace RoR2
     public class ResourceAvailability
     {
         private Action onAvailable;
-
-        public bool available { get; private set; }
+        private bool available;
 
         public void CallWhenAvailable(Action callback)
         {
