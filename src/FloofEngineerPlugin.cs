@@ -125,22 +125,22 @@ namespace FloofEngineer
 
         private static void AddEngiTurretBodyDefFloofTurret1Skin()
         {
-            var commandoBodyName = "EngiTurretBody";
+            var bodyName = "EngiTurretBody";
             var skinName = "def floof turret 1";
             try
             {
-                var commandoBodyPrefab = BodyCatalog.FindBodyPrefab(commandoBodyName);
+                var bodyPrefab = BodyCatalog.FindBodyPrefab(bodyName);
 
-                if (!commandoBodyPrefab) { InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin because \"{commandoBodyName}\" doesn't exist"); return; }
+                if (!bodyPrefab) { InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin because \"{bodyName}\" doesn't exist"); return; }
 
-                var modelLocator = commandoBodyPrefab.GetComponent<ModelLocator>();
-                if (!modelLocator) { InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{commandoBodyName}\" because it doesn't have \"ModelLocator\" component"); return; }
+                var modelLocator = bodyPrefab.GetComponent<ModelLocator>();
+                if (!modelLocator) { InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyName}\" because it doesn't have \"ModelLocator\" component"); return; }
 
                 // modelTransform here holds the model's GameObject, not its Transform. The
                 // renderer lookups and rootObject use this object.
                 var modelTransform = modelLocator.modelTransform.gameObject;
                 var skinController = modelTransform ? modelTransform.GetComponent<ModelSkinController>() : null;
-                if (!skinController) { InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{commandoBodyName}\" because it doesn't have \"ModelSkinController\" component"); return; }
+                if (!skinController) { InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyName}\" because it doesn't have \"ModelSkinController\" component"); return; }
 
                 // Passing true also returns renderers on inactive children, so the indices used
                 // below count those renderers too.
@@ -200,11 +200,11 @@ namespace FloofEngineer
                 // BodyCatalog.skins still holds the array that existed before the resize. It is
                 // pointed at the new array so lookups by body index, such as GetBodySkins, can see
                 // the added skin.
-                BodyCatalog.skins[(int)BodyCatalog.FindBodyIndex(commandoBodyPrefab)] = skinController.skins;
+                BodyCatalog.skins[(int)BodyCatalog.FindBodyIndex(bodyPrefab)] = skinController.skins;
             }
             catch (FieldException ex)
             {
-                InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{commandoBodyName}\"");
+                InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyName}\"");
                 InstanceLogger.LogWarning($"Field causing issue: {ex.Message}");
                 // The inner exception is logged because it carries the real cause and stack trace.
                 // The wrapper only adds the field label.
@@ -212,27 +212,27 @@ namespace FloofEngineer
             }
             catch (Exception ex)
             {
-                InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{commandoBodyName}\"");
+                InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyName}\"");
                 InstanceLogger.LogError(ex);
             }
         }
 
         private static void AddEngiWalkerTurretBodyDefFloofWalkturretSkin()
         {
-            var commandoBodyName = "EngiWalkerTurretBody";
+            var bodyName = "EngiWalkerTurretBody";
             var skinName = "def floof walkturret";
             try
             {
-                var commandoBodyPrefab = BodyCatalog.FindBodyPrefab(commandoBodyName);
+                var bodyPrefab = BodyCatalog.FindBodyPrefab(bodyName);
 
-                if (!commandoBodyPrefab) { InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin because \"{commandoBodyName}\" doesn't exist"); return; }
+                if (!bodyPrefab) { InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin because \"{bodyName}\" doesn't exist"); return; }
 
-                var modelLocator = commandoBodyPrefab.GetComponent<ModelLocator>();
-                if (!modelLocator) { InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{commandoBodyName}\" because it doesn't have \"ModelLocator\" component"); return; }
+                var modelLocator = bodyPrefab.GetComponent<ModelLocator>();
+                if (!modelLocator) { InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyName}\" because it doesn't have \"ModelLocator\" component"); return; }
 
                 var modelTransform = modelLocator.modelTransform.gameObject;
                 var skinController = modelTransform ? modelTransform.GetComponent<ModelSkinController>() : null;
-                if (!skinController) { InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{commandoBodyName}\" because it doesn't have \"ModelSkinController\" component"); return; }
+                if (!skinController) { InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyName}\" because it doesn't have \"ModelSkinController\" component"); return; }
 
                 // The walker turret resolves renderers the same way as the first turret, so index
                 // 0 below refers to the first renderer found, inactive ones included.
@@ -285,37 +285,37 @@ namespace FloofEngineer
                 Array.Resize(ref skinController.skins, skinController.skins.Length + 1);
                 skinController.skins[skinController.skins.Length - 1] = skin;
 
-                BodyCatalog.skins[(int)BodyCatalog.FindBodyIndex(commandoBodyPrefab)] = skinController.skins;
+                BodyCatalog.skins[(int)BodyCatalog.FindBodyIndex(bodyPrefab)] = skinController.skins;
             }
             catch (FieldException ex)
             {
-                InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{commandoBodyName}\"");
+                InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyName}\"");
                 InstanceLogger.LogWarning($"Field causing issue: {ex.Message}");
                 InstanceLogger.LogError(ex.InnerException);
             }
             catch (Exception ex)
             {
-                InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{commandoBodyName}\"");
+                InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyName}\"");
                 InstanceLogger.LogError(ex);
             }
         }
 
         private static void AddEngiBodyDefFloofESkin()
         {
-            var commandoBodyName = "EngiBody";
+            var bodyName = "EngiBody";
             var skinName = "def floof E";
             try
             {
-                var commandoBodyPrefab = BodyCatalog.FindBodyPrefab(commandoBodyName);
+                var bodyPrefab = BodyCatalog.FindBodyPrefab(bodyName);
 
-                if (!commandoBodyPrefab) { InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin because \"{commandoBodyName}\" doesn't exist"); return; }
+                if (!bodyPrefab) { InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin because \"{bodyName}\" doesn't exist"); return; }
 
-                var modelLocator = commandoBodyPrefab.GetComponent<ModelLocator>();
-                if (!modelLocator) { InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{commandoBodyName}\" because it doesn't have \"ModelLocator\" component"); return; }
+                var modelLocator = bodyPrefab.GetComponent<ModelLocator>();
+                if (!modelLocator) { InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyName}\" because it doesn't have \"ModelLocator\" component"); return; }
 
                 var modelTransform = modelLocator.modelTransform.gameObject;
                 var skinController = modelTransform ? modelTransform.GetComponent<ModelSkinController>() : null;
-                if (!skinController) { InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{commandoBodyName}\" because it doesn't have \"ModelSkinController\" component"); return; }
+                if (!skinController) { InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyName}\" because it doesn't have \"ModelSkinController\" component"); return; }
 
                 var renderers = modelTransform.GetComponentsInChildren<Renderer>(true);
 
@@ -385,17 +385,17 @@ namespace FloofEngineer
                 Array.Resize(ref skinController.skins, skinController.skins.Length + 1);
                 skinController.skins[skinController.skins.Length - 1] = skin;
 
-                BodyCatalog.skins[(int)BodyCatalog.FindBodyIndex(commandoBodyPrefab)] = skinController.skins;
+                BodyCatalog.skins[(int)BodyCatalog.FindBodyIndex(bodyPrefab)] = skinController.skins;
             }
             catch (FieldException ex)
             {
-                InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{commandoBodyName}\"");
+                InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyName}\"");
                 InstanceLogger.LogWarning($"Field causing issue: {ex.Message}");
                 InstanceLogger.LogError(ex.InnerException);
             }
             catch (Exception ex)
             {
-                InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{commandoBodyName}\"");
+                InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyName}\"");
                 InstanceLogger.LogError(ex);
             }
         }
