@@ -136,15 +136,14 @@ namespace FloofEngineer
                 var modelLocator = bodyPrefab.GetComponent<ModelLocator>();
                 if (!modelLocator) { InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyName}\" because it doesn't have \"ModelLocator\" component"); return; }
 
-                // modelTransform here holds the model's GameObject, not its Transform. The
-                // renderer lookups and rootObject use this object.
-                var modelTransform = modelLocator.modelTransform.gameObject;
-                var skinController = modelTransform ? modelTransform.GetComponent<ModelSkinController>() : null;
+                // The renderer lookups and rootObject use the model's GameObject, not its Transform.
+                var model = modelLocator.modelTransform.gameObject;
+                var skinController = model ? model.GetComponent<ModelSkinController>() : null;
                 if (!skinController) { InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyName}\" because it doesn't have \"ModelSkinController\" component"); return; }
 
                 // Passing true also returns renderers on inactive children, so the indices used
                 // below count those renderers too.
-                var renderers = modelTransform.GetComponentsInChildren<Renderer>(true);
+                var renderers = model.GetComponentsInChildren<Renderer>(true);
 
                 var skin = ScriptableObject.CreateInstance<SkinDef>();
 
@@ -154,7 +153,7 @@ namespace FloofEngineer
 
                 skin.name = skinName;
                 skin.nameToken = "INNER_SKIN_DEF_FLOOF_TURRET_1_NAME";
-                skin.rootObject = modelTransform;
+                skin.rootObject = model;
 
                 TryCatchThrow("Base Skins", () => skin.baseSkins = Array.Empty<SkinDef>()
                 );
@@ -230,13 +229,13 @@ namespace FloofEngineer
                 var modelLocator = bodyPrefab.GetComponent<ModelLocator>();
                 if (!modelLocator) { InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyName}\" because it doesn't have \"ModelLocator\" component"); return; }
 
-                var modelTransform = modelLocator.modelTransform.gameObject;
-                var skinController = modelTransform ? modelTransform.GetComponent<ModelSkinController>() : null;
+                var model = modelLocator.modelTransform.gameObject;
+                var skinController = model ? model.GetComponent<ModelSkinController>() : null;
                 if (!skinController) { InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyName}\" because it doesn't have \"ModelSkinController\" component"); return; }
 
                 // The walker turret resolves renderers the same way as the first turret, so index
                 // 0 below refers to the first renderer found, inactive ones included.
-                var renderers = modelTransform.GetComponentsInChildren<Renderer>(true);
+                var renderers = model.GetComponentsInChildren<Renderer>(true);
 
                 var skin = ScriptableObject.CreateInstance<SkinDef>();
 
@@ -245,7 +244,7 @@ namespace FloofEngineer
 
                 skin.name = skinName;
                 skin.nameToken = "INNER_SKIN_DEF_FLOOF_WALKTURRET_NAME";
-                skin.rootObject = modelTransform;
+                skin.rootObject = model;
 
                 TryCatchThrow("Base Skins", () => skin.baseSkins = Array.Empty<SkinDef>()
                 );
@@ -313,11 +312,11 @@ namespace FloofEngineer
                 var modelLocator = bodyPrefab.GetComponent<ModelLocator>();
                 if (!modelLocator) { InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyName}\" because it doesn't have \"ModelLocator\" component"); return; }
 
-                var modelTransform = modelLocator.modelTransform.gameObject;
-                var skinController = modelTransform ? modelTransform.GetComponent<ModelSkinController>() : null;
+                var model = modelLocator.modelTransform.gameObject;
+                var skinController = model ? model.GetComponent<ModelSkinController>() : null;
                 if (!skinController) { InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyName}\" because it doesn't have \"ModelSkinController\" component"); return; }
 
-                var renderers = modelTransform.GetComponentsInChildren<Renderer>(true);
+                var renderers = model.GetComponentsInChildren<Renderer>(true);
 
                 var skin = ScriptableObject.CreateInstance<SkinDef>();
 
@@ -326,7 +325,7 @@ namespace FloofEngineer
 
                 skin.name = skinName;
                 skin.nameToken = "INNER_SKIN_DEF_FLOOF_E_NAME";
-                skin.rootObject = modelTransform;
+                skin.rootObject = model;
 
                 // The current default skin, at index 0, becomes the base skin. This throws if the
                 // controller has no skins yet.
